@@ -85,8 +85,8 @@ namespace MigracaoBase
             // reads the 64-bit instance list instead of the redirected WOW6432Node one.
             RegistryView registryView = Environment.Is64BitOperatingSystem ? RegistryView.Registry64 : RegistryView.Registry32;
             using (RegistryKey hklm = RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, registryView))
+            using (RegistryKey instanceKey = hklm.OpenSubKey(@"SOFTWARE\Microsoft\Microsoft SQL Server\Instance Names\SQL", false))
             {
-                RegistryKey instanceKey = hklm.OpenSubKey(@"SOFTWARE\Microsoft\Microsoft SQL Server\Instance Names\SQL", false);
                 if (instanceKey != null)
                 {
                     string[] valueNames = instanceKey.GetValueNames();
@@ -124,8 +124,8 @@ namespace MigracaoBase
 
                 int retorno = server.Information.Version.Major;
 
-                // Any major version not listed, including 11 and 13 and up, maps to 1. Main takes
-                // no backup or restore path for 1.
+                // Any major version not listed, including 11 and 13 and up, maps to 1. Main stops
+                // with an error for 1.
                 switch (retorno)
                 {
                     case 8:
@@ -391,8 +391,9 @@ namespace MigracaoBase
             }
 
             restore.SqlRestore(server);
-            // The indexer looks up the database again after the restore. The restore must have
-            // created it, otherwise the indexer returns null.
+            // The collection loaded above lacks a database that the restore has just created, so
+            // it is refreshed before the indexer looks the database up again.
+            server.Databases.Refresh();
             server.Databases[parametro.DatabaseRestore].SetOnline();
             server.Refresh();
 

@@ -58,6 +58,7 @@ namespace MigracaoBase
                 Console.SetError(new StreamWriter(AppDomain.CurrentDomain.BaseDirectory + "MigracaoBase_Error.log"));
                 Console.Error.WriteLine(ex);
                 Console.Error.Close();
+                Environment.Exit(0);
             }
         }
 

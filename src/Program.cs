@@ -176,7 +176,7 @@ namespace MigracaoBase
 
                 //Caso seja diferente de 8, fazer backup e restore diretamente
 
-                if (backuprestore.VerificaVersaoSQL(parametrosBackup) == 10)
+                if (backuprestore.VerificaVersaoSQL(parametrosBackup) != 1)
                 {
                     try
                     {
@@ -214,6 +214,15 @@ namespace MigracaoBase
                         return;
                     }
 
+                }
+                else
+                {
+                    Console.WriteLine("\nVersão do SQL Server do backup não coberta pela aplicação");
+                    Console.SetError(new StreamWriter(AppDomain.CurrentDomain.BaseDirectory + "MigracaoBase_Error.log"));
+                    Console.Error.WriteLine("Versão do SQL Server do backup não coberta pela aplicação");
+                    Console.Error.WriteLine(DateTime.Now);
+                    Console.Error.Close();
+                    return;
                 }
             }
             using (StreamWriter sw = new StreamWriter(AppDomain.CurrentDomain.BaseDirectory + "MigracaoBase_Log.log", true))

@@ -100,13 +100,15 @@ namespace Microsoft.SqlServer.Management.Smo
             }
         }
 
-        public DatabaseCollection Databases => new DatabaseCollection(Folder);
+        private DatabaseCollection _databases;
+
+        public DatabaseCollection Databases => _databases ?? (_databases = new DatabaseCollection(Folder));
 
         public Information Information => new Information(Folder);
 
         public string InstallDataDirectory => Folder;
 
-        /// <summary>Nothing is cached: every use reads the instance folder again.</summary>
+        /// <summary>Server properties are read afresh on each use; the database list is kept until Databases.Refresh().</summary>
         public void Refresh() { }
     }
 
@@ -120,17 +122,25 @@ namespace Microsoft.SqlServer.Management.Smo
         public Version Version { get; }
     }
 
+    /// <summary>The databases the instance held when the list was loaded, as SMO keeps them until a refresh.</summary>
     public class DatabaseCollection
     {
         private readonly string _folder;
+        private HashSet<string> _nomes;
 
         internal DatabaseCollection(string folder)
         {
             _folder = folder;
+            Refresh();
         }
 
-        /// <summary>Null for a database the instance doesn't hold.</summary>
-        public Database this[string name] => File.Exists(Path.Combine(_folder, name + ".db")) ? new Database(_folder, name) : null;
+        public void Refresh()
+        {
+            _nomes = new HashSet<string>(Directory.GetFiles(_folder, "*.db").Select(Path.GetFileNameWithoutExtension), StringComparer.OrdinalIgnoreCase);
+        }
+
+        /// <summary>Null for a database the loaded list doesn't hold.</summary>
+        public Database this[string name] => _nomes.Contains(name) ? new Database(_folder, name) : null;
     }
 
     public class Database

@@ -118,7 +118,7 @@ namespace MigracaoBase.Tests
         }
 
         [Fact]
-        public void MigraBaseDaVersao10ParaAPastaDataEParaAPastaInformada()
+        public void MigraBaseDiretamenteParaAPastaDataEParaAPastaInformada()
         {
             string[] origem = CriarServidor("SRV10", 10, "Vendas");
             CriarServidor("SRV12", 12);
@@ -131,15 +131,21 @@ namespace MigracaoBase.Tests
             string restaurada = Path.Combine(Pasta, "restaurada");
             Rodar("MigracaoBase.exe SRV10 Vendas sa Senha10 SRV12 VendasPasta sa Senha12 " + restaurada);
             VerificarMigrada(origem, restaurada, "VendasPasta");
+
+            string[] origem9 = CriarServidor("SRV9", 9, "Vendas");
+            Rodar("MigracaoBase.exe SRV9 Vendas sa Senha9 SRV12 DaVersao9 sa Senha12");
+            VerificarMigrada(origem9, Path.Combine(Destino, "DATA"), "DaVersao9");
         }
 
         [Theory]
         [InlineData("SRV10 Vendas sa", "Parametros para o backup e restore da base de dados incompletos", "IndexOutOfRangeException")]
         [InlineData("SRV10 Vendas sa Senha10 SRV12 VendasNova sa errada", "Falha ao conectar na base de dados", "Falha ao conectar na base de dados")]
         [InlineData("SRV10 Nada sa Senha10 SRV12 VendasNova sa Senha12", "Erro ao realizar verificação do espaço em disco", "Erro ao realizar verificação do espaço em disco")]
+        [InlineData("SRV11 Vendas sa Senha11 SRV12 VendasNova sa Senha12", "Versão do SQL Server do backup não coberta pela aplicação", "Versão do SQL Server do backup não coberta pela aplicação")]
         public void EntradaInvalidaTerminaSemMigrarEComErroNoLog(string argumentos, string mensagem, string erro)
         {
             CriarServidor("SRV10", 10, "Vendas");
+            CriarServidor("SRV11", 11, "Vendas");
             CriarServidor("SRV12", 12);
 
             Assert.Contains(mensagem, Rodar("MigracaoBase.exe " + argumentos).saida);
