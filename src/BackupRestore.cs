@@ -160,7 +160,7 @@ namespace MigracaoBase
 
                 // Unreachable in practice, because Environment.Exit above never returns. It exists
                 // only to satisfy the compiler.
-                return SqlVersion = 0;
+                return 0;
             }
 
         }
@@ -260,11 +260,7 @@ namespace MigracaoBase
 
             Server server = new Server(new ServerConnection(parametro.ServidorInstancia, parametro.User, parametro.Password));
 
-            _ = server.Databases[parametro.DatabaseRestore];
-
             restore.Action = RestoreActionType.Database;
-
-            _ = server.Databases[parametro.DatabaseRestore];
 
             server.ConnectionContext.StatementTimeout = 65534;
 
@@ -275,19 +271,10 @@ namespace MigracaoBase
             // file and row 4 as the log. A backup whose file order differs will relocate files
             // under the wrong physical names.
             string lfile = dbfiles.Rows[0][0].ToString();
-            _ = dbfiles.Rows[0][1].ToString();
-
             string lfile2 = dbfiles.Rows[1][0].ToString();
-            _ = dbfiles.Rows[1][1].ToString();
-
             string lfile3 = dbfiles.Rows[2][0].ToString();
-            _ = dbfiles.Rows[2][1].ToString();
-
             string lfile4 = dbfiles.Rows[3][0].ToString();
-            _ = dbfiles.Rows[3][1].ToString();
-
             string lfile5 = dbfiles.Rows[4][0].ToString();
-            _ = dbfiles.Rows[4][1].ToString();
             
             string dataLocation = null;
             string crescenteLocation = null;
