@@ -42,12 +42,12 @@ namespace MigracaoBase
                         + "\n Database: " + dBase.Name + "\n Tamanho da database: " + dBase.Size);
                 }
 
-                foreach (DriveInfo arrDrive in arrDriveInfo)
+                foreach (DriveInfo drive in arrDriveInfo)
                 {
                     // Compares the first path segment plus a backslash to the drive root, e.g.
                     // "D:" + "\" against "D:\". A UNC or mount-point path never matches any drive,
                     // so no drive is checked.
-                    if (arrDrive.IsReady && arrDrive.Name == arrCaminhoArquivo[0] + "\\" && arrDrive.AvailableFreeSpace < dbSizeEmBytes)
+                    if (drive.IsReady && drive.Name == arrCaminhoArquivo[0] + "\\" && drive.AvailableFreeSpace < dbSizeEmBytes)
                     {
                         Console.WriteLine("Espaço em disco insuficiente para prosseguir com a migração da base de dados. Tamanho mínimo necessário de " + dbSizeEmBytes + " Bytes");
                         // Each failure path replaces Console.Error with a new non-appending
@@ -270,11 +270,11 @@ namespace MigracaoBase
             // Column 0 is LogicalName. Rows are taken by position, so row 0 is treated as the data
             // file and row 4 as the log. A backup whose file order differs will relocate files
             // under the wrong physical names.
-            string lfile = dbfiles.Rows[0][0].ToString();
-            string lfile2 = dbfiles.Rows[1][0].ToString();
-            string lfile3 = dbfiles.Rows[2][0].ToString();
-            string lfile4 = dbfiles.Rows[3][0].ToString();
-            string lfile5 = dbfiles.Rows[4][0].ToString();
+            string dataLogicalName = dbfiles.Rows[0][0].ToString();
+            string crescenteLogicalName = dbfiles.Rows[1][0].ToString();
+            string temporarioLogicalName = dbfiles.Rows[2][0].ToString();
+            string fatoLogicalName = dbfiles.Rows[3][0].ToString();
+            string logLogicalName = dbfiles.Rows[4][0].ToString();
             
             string dataLocation = null;
             string crescenteLocation = null;
@@ -344,23 +344,23 @@ namespace MigracaoBase
             }
 
             RelocateFile rlfDataBase = new RelocateFile();
-            rlfDataBase.LogicalFileName = lfile;
+            rlfDataBase.LogicalFileName = dataLogicalName;
             rlfDataBase.PhysicalFileName = dataLocation;
 
             RelocateFile rlfLog = new RelocateFile();
-            rlfLog.LogicalFileName = lfile5;
+            rlfLog.LogicalFileName = logLogicalName;
             rlfLog.PhysicalFileName = logLocation;
 
             RelocateFile rlfCrescente = new RelocateFile();
-            rlfCrescente.LogicalFileName = lfile2;
+            rlfCrescente.LogicalFileName = crescenteLogicalName;
             rlfCrescente.PhysicalFileName = crescenteLocation;
 
             RelocateFile rlfTemporario = new RelocateFile();
-            rlfTemporario.LogicalFileName = lfile3;
+            rlfTemporario.LogicalFileName = temporarioLogicalName;
             rlfTemporario.PhysicalFileName = temporarioLocation;
 
             RelocateFile rlfFato = new RelocateFile();
-            rlfFato.LogicalFileName = lfile4;
+            rlfFato.LogicalFileName = fatoLogicalName;
             rlfFato.PhysicalFileName = fatoLocation;
 
             restore.RelocateFiles.Add(rlfDataBase);
